@@ -49,6 +49,7 @@ namespace DrameRia
                 IPEndPoint locEP = new IPEndPoint(IPAddress.Parse(LocalIP), LocalPort);
 
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, Port);
+                ClientSocket.Bind(locEP);
                 ClientSocket.Connect(ipEndPoint);
 
                 return true;
@@ -621,6 +622,7 @@ namespace DrameRia
                 int fTimeSec = Environment.TickCount; //当时时间
                 rec = ClientSocket.Available;
                 bool is_over_size = false;
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 // The loop stops once the accumulated text contains CR LF, so any bytes that
                 // arrived after that terminator in the same read stay in strResult and are
                 // returned along with the reply.
@@ -653,9 +655,10 @@ namespace DrameRia
                     {
                         Byte[] rec_data = new Byte[rec];
                         ClientSocket.Receive(rec_data, 0, rec, SocketFlags.None);
-                        // Each chunk is decoded on its own, so a multi-byte UTF-8 character split
-                        // across two reads decodes as replacement characters.
-                        strResult += Encoding.UTF8.GetString(rec_data);
+                        // One decoder for the whole reply keeps the bytes of a multi-byte UTF-8
+                        // character split across two reads until the rest arrives.
+                        char[] rec_chars = new char[decoder.GetCharCount(rec_data, 0, rec)];
+                        strResult += new string(rec_chars, 0, decoder.GetChars(rec_data, 0, rec, rec_chars, 0));
                     }
                 }
 
