@@ -43,6 +43,7 @@ namespace DrameRia
         {
             try
             {
+                ClientSocket?.Close();
                 ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 IPAddress ipAddress = IPAddress.Parse(IP);
@@ -86,7 +87,8 @@ namespace DrameRia
 
 
                 // A socket passed in by the caller is used in place of a new one, and from then on
-                // it is owned and closed by this instance.
+                // it is owned and closed by this instance; the socket it replaces is closed first.
+                ClientSocket?.Close();
                 if (socket != null)
                     this.ClientSocket = socket;
                 else
@@ -96,7 +98,7 @@ namespace DrameRia
                 ClientSocket.Connect(ipAddress, Port);
 
                 // Login runs over the same socket right after connecting; if it fails the method
-                // returns false with the socket still open.
+                // returns false with the socket still open, until DisConnect or the next connect.
                 if (DoLogin("admin", "PASSWORD_PLACEHOLDER", out errMsg) == false) throw new Exception(errMsg);
 
                 return true;
@@ -124,6 +126,7 @@ namespace DrameRia
 
                 if (TcpPing(IP, Port, out errMsg) == false) throw new Exception(errMsg);
 
+                ClientSocket?.Close();
                 ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 IPAddress ipAddress = IPAddress.Parse(IP);

@@ -38,7 +38,7 @@ namespace DrameRia.Tests
         }
 
         [Fact]
-        public void Connect2_LogsInOverTheSocketHandedIn_AndAWrongPasswordIsRefused()
+        public void Connect2_LogsInOverTheSocketHandedIn_AndAWrongPasswordIsRefused_AndARetryClosesItsSocket()
         {
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             Assert.True(api.Connect2("127.0.0.1", server.Port, 0, out errMsg, socket), errMsg);
@@ -47,9 +47,14 @@ namespace DrameRia.Tests
 
             var other = new ScadaServer(0, "admin", "another", new string[0]);
             other.Start();
+            var first = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             using (var refused = new LTSCADAApi())
+            {
+                Assert.False(refused.Connect2("127.0.0.1", other.Port, 0, out errMsg, first));
                 Assert.False(refused.Connect2("127.0.0.1", other.Port, 0, out errMsg));
+            }
             other.Stop();
+            Assert.Throws<ObjectDisposedException>(() => first.Available);
             Assert.StartsWith("连接SCADA服务失败:请求失败:", errMsg);
         }
 
@@ -61,7 +66,7 @@ namespace DrameRia.Tests
         }
 
         [Fact]
-        public void ConnectAndConnectManager_ReachTheServerWithoutLogin()
+        public void ConnectAndConnectManager_ReachTheServerWithoutLogin_AndCloseTheSocketTheyReplace()
         {
             Assert.True(api.Connect("127.0.0.1", server.Port, "127.0.0.1", 0));
             Assert.True(api.IsConnected(out errMsg), errMsg);
@@ -71,6 +76,20 @@ namespace DrameRia.Tests
                 Assert.True(manager.IsConnected(out errMsg), errMsg);
             }
             Assert.False(api.Connect("127.0.0.1", FreePort(), "127.0.0.1", 0));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.True(api.ConnectManager("127.0.0.1", port, 0, out errMsg), errMsg);
+            Assert.True(api.ConnectManager("127.0.0.1", port, 0, out errMsg), errMsg);
+            // The first probe, the socket it replaced and the second probe are all closed.
+            for (int i = 0; i < 3; i++)
+                using (var accepted = listener.AcceptSocket())
+                {
+                    accepted.ReceiveTimeout = 5000;
+                    Assert.Equal(0, accepted.Receive(new byte[1]));
+                }
+            listener.Stop();
         }
 
         [Fact]
