@@ -82,7 +82,7 @@ namespace DrameRia.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             Assert.True(api.ConnectManager("127.0.0.1", port, 0, out errMsg), errMsg);
             Assert.True(api.ConnectManager("127.0.0.1", port, 0, out errMsg), errMsg);
-            // The first probe, the socket it replaced and the second probe are all closed.
+            // The first probe, the first connection, which the second call replaced, and the second probe are closed.
             for (int i = 0; i < 3; i++)
                 using (var accepted = listener.AcceptSocket())
                 {
