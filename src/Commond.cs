@@ -19,9 +19,9 @@ namespace DrameRia
             // with an empty list it yields "02h;7;" plus CR LF.
             string Result = Cmd_STX + ";" + Code + ";";
 
-            foreach(string Itme in Parameters)
+            foreach(string Item in Parameters)
             {
-                Result = Result + Itme + ";";
+                Result = Result + Item + ";";
             }
 
             return Result + Cmd_End;

@@ -203,11 +203,11 @@ namespace DrameRia
                 // other fields.
                 var request = new { _type = 7, _ProductLineName = _ProductLineName, _ProductName = _ProductName, _WorkStationName = _WorkStationName };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -225,10 +225,10 @@ namespace DrameRia
             try
             {
                 var request = new { _type = 2, _DBType = 1, _Index = _Id };
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
                 Result result;
                 string errMsg = "";
-                if (ResquestResult(resquestStr, out result, out errMsg))
+                if (RequestResult(responseStr, out result, out errMsg))
                 {
                     // The reply's result field is a JSON object that maps tag key to value; each
                     // entry becomes one row of the array, with the key in column 0 and the value
@@ -271,11 +271,11 @@ namespace DrameRia
             {
                 var request = new { _type = 49, _Name = _name, _DBType = 1 };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                if (ResquestResult(resquestStr, out r, out errMsg))
+                if (RequestResult(responseStr, out r, out errMsg))
                 {
                     result = r.result.ToString();
                     return true;
@@ -348,11 +348,11 @@ namespace DrameRia
             {
                 var request = new { _type = 15, _paraMPairs = _paraMPairs };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -382,11 +382,11 @@ namespace DrameRia
                 //CMD_WRITE_SINGLE
                 var request = new { _type = 5, _Name = _name,_FormatValue= _value};
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -407,11 +407,11 @@ namespace DrameRia
             {
                 var request = new { _type = 10 };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -435,11 +435,11 @@ namespace DrameRia
             {
                 var request = new { _type = 11, _user = _user, _password = _password };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -465,11 +465,11 @@ namespace DrameRia
             {
                 var request = new { _type = 12, _topic = topic, _value = _value };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -491,10 +491,10 @@ namespace DrameRia
             {
                 var request = new { _type = 6 };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
                 Result r;
-                return ResquestResult(resquestStr, out r, out errMsg);
+                return RequestResult(responseStr, out r, out errMsg);
             }
             catch (Exception e)
             {
@@ -517,10 +517,10 @@ namespace DrameRia
             {
                 var request = new { _type = 9, _paraMPairs = _paraMPairs };
 
-                var resquestStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
                 Result result;
-                if (ResquestResult(resquestStr, out result, out errMsg))
+                if (RequestResult(responseStr, out result, out errMsg))
                 {
                     // Keys and values must fit in short, otherwise deserialization throws and the
                     // method returns null with errMsg set.
@@ -622,7 +622,7 @@ namespace DrameRia
 
                 //接收数据
                 bool is_timeout = false;
-                int fTimeSec = Environment.TickCount; //当时时间
+                int startTick = Environment.TickCount; //当时时间
                 rec = ClientSocket.Available;
                 bool is_over_size = false;
                 Decoder decoder = Encoding.UTF8.GetDecoder();
@@ -642,7 +642,7 @@ namespace DrameRia
                     // TickCount is a signed millisecond counter that wraps, and the difference is
                     // compared against a uint, so the subtraction is converted to unsigned before
                     // the comparison.
-                    is_timeout = Environment.TickCount - fTimeSec > TimeRecOut;   //判断接收是否超时
+                    is_timeout = Environment.TickCount - startTick > TimeRecOut;   //判断接收是否超时
                     if (is_timeout)
                     {
                         // On timeout the bytes still pending are read and discarded so a late
@@ -710,11 +710,11 @@ namespace DrameRia
         /// <summary>
         /// 解析服务器返回的结果
         /// </summary>
-        /// <param name="ResquestStr"></param>
+        /// <param name="ResponseStr"></param>
         /// <param name="JResult"></param>
         /// <param name="errMsg"></param>
         /// <returns></returns>
-        private bool ResquestResult(string ResquestStr, out Result JResult,out string errMsg)
+        private bool RequestResult(string ResponseStr, out Result JResult,out string errMsg)
         {
             errMsg = string.Empty;
             JResult = null;
@@ -723,7 +723,7 @@ namespace DrameRia
             {
                 // A null or empty reply deserializes to null, so the success check throws and the
                 // catch returns false with a message that starts with " --- ".
-                JResult = JsonConvert.DeserializeObject<Result>(ResquestStr);
+                JResult = JsonConvert.DeserializeObject<Result>(ResponseStr);
 
                 if (JResult.success == false)
                 {
