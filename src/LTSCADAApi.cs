@@ -206,8 +206,7 @@ namespace DrameRia
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -227,8 +226,7 @@ namespace DrameRia
                 var request = new { _type = 2, _DBType = 1, _Index = _Id };
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
                 Result result;
-                string errMsg = "";
-                if (RequestResult(responseStr, out result, out errMsg))
+                if (RequestResult(responseStr, out result, out _))
                 {
                     // The reply's result field is a JSON object that maps tag key to value; each
                     // entry becomes one row of the array, with the key in column 0 and the value
@@ -351,8 +349,7 @@ namespace DrameRia
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -385,8 +382,7 @@ namespace DrameRia
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -410,8 +406,7 @@ namespace DrameRia
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -438,8 +433,7 @@ namespace DrameRia
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -468,8 +462,7 @@ namespace DrameRia
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -493,8 +486,7 @@ namespace DrameRia
 
                 var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
 
-                Result r;
-                return RequestResult(responseStr, out r, out errMsg);
+                return RequestResult(responseStr, out _, out errMsg);
             }
             catch (Exception e)
             {
@@ -624,12 +616,11 @@ namespace DrameRia
                 bool is_timeout = false;
                 int startTick = Environment.TickCount; //当时时间
                 rec = ClientSocket.Available;
-                bool is_over_size = false;
                 Decoder decoder = Encoding.UTF8.GetDecoder();
                 // The loop stops once the accumulated text contains CR LF, so any bytes that
                 // arrived after that terminator in the same read stay in strResult and are
                 // returned along with the reply.
-                while ((rec < Size) && (is_timeout == false) && ((is_over_size = strResult.Contains("\r\n")) == false))
+                while ((rec < Size) && (is_timeout == false) && (strResult.Contains("\r\n") == false))
                 {
                     // Polls Available every 2 ms instead of blocking in Receive, so the timeout
                     // check below runs even when no data arrives.
