@@ -203,7 +203,7 @@ namespace DrameRia
                 // other fields.
                 var request = new { _type = 7, _ProductLineName = _ProductLineName, _ProductName = _ProductName, _WorkStationName = _WorkStationName };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 return RequestResult(responseStr, out _, out errMsg);
@@ -224,7 +224,7 @@ namespace DrameRia
             try
             {
                 var request = new { _type = 2, _DBType = 1, _Index = _Id };
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
                 Result result;
                 if (RequestResult(responseStr, out result, out _))
                 {
@@ -269,7 +269,7 @@ namespace DrameRia
             {
                 var request = new { _type = 49, _Name = _name, _DBType = 1 };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 Result r;
@@ -346,7 +346,7 @@ namespace DrameRia
             {
                 var request = new { _type = 15, _paraMPairs = _paraMPairs };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 return RequestResult(responseStr, out _, out errMsg);
@@ -379,7 +379,7 @@ namespace DrameRia
                 //CMD_WRITE_SINGLE
                 var request = new { _type = 5, _Name = _name,_FormatValue= _value};
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 return RequestResult(responseStr, out _, out errMsg);
@@ -403,7 +403,7 @@ namespace DrameRia
             {
                 var request = new { _type = 10 };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 return RequestResult(responseStr, out _, out errMsg);
@@ -430,7 +430,7 @@ namespace DrameRia
             {
                 var request = new { _type = 11, _user = _user, _password = _password };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 return RequestResult(responseStr, out _, out errMsg);
@@ -459,7 +459,7 @@ namespace DrameRia
             {
                 var request = new { _type = 12, _topic = topic, _value = _value };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
 
                 return RequestResult(responseStr, out _, out errMsg);
@@ -484,7 +484,7 @@ namespace DrameRia
             {
                 var request = new { _type = 6 };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
                 return RequestResult(responseStr, out _, out errMsg);
             }
@@ -509,7 +509,7 @@ namespace DrameRia
             {
                 var request = new { _type = 9, _paraMPairs = _paraMPairs };
 
-                var responseStr = SendSocketMessage(LT.Utils.Json.JsonExtensions.ToJson(request, false, false, false));
+                var responseStr = SendSocketMessage(JsonExtensions.ToJson(request, false, false, false));
 
                 Result result;
                 if (RequestResult(responseStr, out result, out errMsg))
