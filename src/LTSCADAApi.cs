@@ -630,9 +630,8 @@ namespace DrameRia
                     {
                         throw new Exception(string.Format("接收数据超过设定值{0}BYTE！", Size));
                     }
-                    // TickCount is a signed millisecond counter that wraps, and the difference is
-                    // compared against a uint, so the subtraction is converted to unsigned before
-                    // the comparison.
+                    // TickCount is a signed millisecond counter that wraps; the int subtraction wraps
+                    // with it, so the elapsed time stays right, and is compared with the uint as a long.
                     is_timeout = Environment.TickCount - startTick > TimeRecOut;   //判断接收是否超时
                     if (is_timeout)
                     {
