@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -103,10 +102,10 @@ namespace DrameRia.Tests
                 Assert.Equal(localPort, ((IPEndPoint)accepted.Client.RemoteEndPoint).Port);
 
             api.TimeRecOut = 200;
-            var watch = Stopwatch.StartNew();
+            int start = Environment.TickCount; // the clock the SDK times the reply with
             Assert.False(api.IsConnected(out errMsg));
             Assert.Equal("接收数据超时！", errMsg);
-            Assert.InRange(watch.ElapsedMilliseconds, 200, 5000);
+            Assert.InRange(Environment.TickCount - start, 200, 5000);
             silent.Stop();
         }
 
